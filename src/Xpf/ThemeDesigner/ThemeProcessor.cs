@@ -11,7 +11,6 @@ using DevExpress.Build.XamlResourceProcessing.XamlProcessors;
 using DevExpress.Xpf.ThemeDesigner;
 using DevExpress.Xpf.ThemeDesigner.FastThemeProcessor;
 using DevExpress.Xpf.ThemeDesigner.Utils;
-using DevExpress.Build.XamlResourceProcessing.XamlProcessors.Utils;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Security.Policy;

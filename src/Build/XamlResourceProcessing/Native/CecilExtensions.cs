@@ -30,7 +30,7 @@ namespace DevExpress.Build.XamlResourceProcessing.Native
         /// Throws if instruction is not in the collection, since IndexOf returns -1; replacements
         /// keep their given order at that position.
         /// </summary>
-        public static void Replace(this Collection<Instruction> collection, Instruction instruction,  IEnumerable<Instruction> instructions)
+        public static void Replace(this Collection<Instruction> collection, Instruction instruction,  params Instruction[] instructions)
         {
             var index = collection.IndexOf(instruction);
             collection.RemoveAt(index);

@@ -283,8 +283,6 @@ namespace DevExpress.Xpf.Projects.Design.XAMLValidation
 
     }
 
-    public enum ExceptionType { Error, Warning }
-
     public class XAMLException
     {
         ExceptionType type;
