@@ -21,7 +21,10 @@ namespace XamlResourceProcessing.Tests {
         public string Dir { get; private set; }
 
         public string PathOf(string relativePath) {
-            return Path.Combine(Dir, relativePath.Replace('\\', Path.DirectorySeparatorChar));
+            return Path.Combine(Dir, Unix(relativePath));
+        }
+        public static string Unix(string path) {
+            return path.Replace('\\', '/');
         }
         public string Write(string relativePath, string content) {
             string path = PathOf(relativePath);
