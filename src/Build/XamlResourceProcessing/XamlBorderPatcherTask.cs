@@ -118,6 +118,10 @@ namespace DevExpress.Build.XamlResourceProcessing
                 errBuilder.AppendLine(ex.Message);
                 throw new Exception(errBuilder.ToString());
             }
+            catch(XmlException ex)
+            {
+                throw new Exception(String.Format("File: {0}{1}{2}", fileName, Environment.NewLine, ex.Message));
+            }
             // The BAML path is derived from the transformed copy, not from the source file.
             BamlFilePath = FilesHelper.GetCorrespondingBamlFilePath(tempFileName, OutputPath);
             BamlsList.Add(TasksHelper.CreateTaskItem(BamlFilePath));

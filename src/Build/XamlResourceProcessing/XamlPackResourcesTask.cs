@@ -73,16 +73,6 @@ namespace DevExpress.Build.XamlResourceProcessing {
                     resources.Add(ti);
                     continue;
                 }
-                ti.SetMetadata("FullPath", zipSource);
-                ti.SetMetadata("Filename", tiFilename);
-                ti.SetMetadata("RelativeDir", outputDir);
-
-                // Setting output dir
-                string tiRelativeDirTmp = outputDir;
-                // Removes the drive root, e.g. "C:\Proj\tmp\Themes\" becomes "Proj\tmp\Themes\".
-                tiRelativeDirTmp = tiRelativeDirTmp.Replace(System.IO.Directory.GetDirectoryRoot(tiRelativeDirTmp), string.Empty);
-                ti.SetMetadata("Directory", tiRelativeDirTmp);
-
                 // Wpf BUG fix
                 // Setup Link metadata and ItemSpec to donwload original resources
                 ti.SetMetadata("Link", ti.ItemSpec);
