@@ -61,7 +61,7 @@ namespace DevExpress.Build.XamlResourceProcessing {
         public static string GenerateUniqueXmlnsPrefixesAndNamespaces(string assemblyVersionString, Dictionary<string, string> prefixes, System.Linq.ILookup<string, string> namespaces) {
             StringBuilder sb = new StringBuilder();
             foreach (KeyValuePair<string, string> pair in prefixes) {
-                sb.AppendLine(string.Format(PrefixDefinitionFormat, pair.Key, pair.Value, assemblyVersionString));
+                sb.AppendLine(string.Format(PrefixDefinitionFormat, pair.Value, pair.Key, assemblyVersionString));
             }
             foreach (var namespaceValues in namespaces) {
                 foreach (string value in namespaceValues) {
