@@ -82,7 +82,7 @@ namespace DevExpress.Xpf.ThemeDesigner {
           string assemblyGuid, bool removeBuildStep = false, bool shortPaths = false, bool removeCsIdGuid = false) {
          AssemblyGuid = assemblyGuid;
          SetCloneTarget(targetThemeDir, targetThemeName);
-         ProcessSourceCsProj(updateOutputPath, removeAssemblyKeyFile, targetThemeName, targetThemeName, "", removeBuildStep, null, null, removeCsIdGuid);
+         ProcessSourceCsProj(updateOutputPath, removeAssemblyKeyFile, SourceThemeName, targetThemeName, "", removeBuildStep, null, null, removeCsIdGuid);
          SaveTargetSln(shortPaths);
       }
 
@@ -381,6 +381,8 @@ namespace DevExpress.Xpf.ThemeDesigner {
       void ProcessTextFile(string sourceFile, string targetFile, bool removeAssemblyKeyFile) {
          string input = FileHelper.ReadTextFile(Path.Combine(SourceThemeDir, sourceFile));
          input = ReplaceThemeName(input);
+         if(!string.IsNullOrEmpty(AssemblyGuid))
+            input = ReplaceAssemblyGuid(input);
          if(removeAssemblyKeyFile)
             input = ReplaceAssemblyKeyFile(input);
 
