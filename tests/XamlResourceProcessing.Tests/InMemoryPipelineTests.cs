@@ -13,17 +13,17 @@ namespace XamlResourceProcessing.Tests {
         static ITaskItem[] Copy(ITaskItem[] items) {
             return items.Select(x => (ITaskItem)new TaskItem(x)).ToArray();
         }
-        static ITaskItem[] Patch(BuildEngine engine, params string[] specs) {
+        internal static ITaskItem[] Patch(BuildEngine engine, params string[] specs) {
             var patcher = new XamlPatcherTask2 { BuildEngine = engine, AssemblyName = "Theme", PageMarkup = XamlPatcherTask2Tests.ReadPages(engine, specs) };
             Assert.True(patcher.Execute());
             return patcher.OutputPageMarkup;
         }
-        static ITaskItem[] SaveTemp(BuildEngine engine, ITaskItem[] pages) {
+        internal static ITaskItem[] SaveTemp(BuildEngine engine, ITaskItem[] pages) {
             var save = new SaveTempThemeCloneTask { BuildEngine = engine, PageMarkup = Copy(pages) };
             Assert.True(save.Execute());
             return save.OutputPageMarkup;
         }
-        static ITaskItem[] MoveBamls(BuildEngine engine, ITaskItem[] pages, string colorScheme = null) {
+        internal static ITaskItem[] MoveBamls(BuildEngine engine, ITaskItem[] pages, string colorScheme = null) {
             var move = new BamlsPatcherTask2 { BuildEngine = engine, OutputPath = "bin", InputBamls = Copy(pages), ColorScheme = colorScheme };
             Assert.True(move.Execute());
             return move.OutputBamls;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using Microsoft.Win32;
 
 namespace DevExpress.Xpf.ThemeDesigner {
@@ -8,6 +9,13 @@ namespace DevExpress.Xpf.ThemeDesigner {
 
         public static List<string> GetInstalledDxPerienceVersions() {
             var installedVersions = new List<string>();
+            foreach(var registryKey in new[] { DxPerienceRegistryKeyOld, DxPerienceRegistryKeyNew }) {
+                using(var dxRootKey = Registry.LocalMachine.OpenSubKey(registryKey)) {
+                    var majors = GetMajors(dxRootKey);
+                    if(majors != null)
+                        installedVersions.AddRange(majors.Except(installedVersions));
+                }
+            }
             return installedVersions;
         }
 
