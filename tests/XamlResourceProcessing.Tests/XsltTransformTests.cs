@@ -82,6 +82,7 @@ namespace XamlResourceProcessing.Tests {
     <Border BorderThickness=""0,0,0,0"">
         <TextBlock Margin=""0""/>
     </Border>
+
     <Border Padding=""0"" Margin=""1""/>
 </ResourceDictionary>";
             using(var project = new TempProject()) {
@@ -96,7 +97,7 @@ namespace XamlResourceProcessing.Tests {
                 Assert.Equal(new[] {
                     "Faulty.xaml:4:" + XAMLValidationConstants.BorderThicknessWarningText,
                     "Faulty.xaml:5:" + XAMLValidationConstants.MarginWarningText,
-                    "Faulty.xaml:7:" + XAMLValidationConstants.PaddingWarningText
+                    "Faulty.xaml:8:" + XAMLValidationConstants.PaddingWarningText
                 }, engine.Warnings.Select(e => e.File + ":" + e.LineNumber + ":" + e.Message));
             }
         }

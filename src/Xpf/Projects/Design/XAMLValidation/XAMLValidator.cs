@@ -190,9 +190,9 @@ namespace DevExpress.Xpf.Projects.Design.XAMLValidation
                 System.IO.StringReader reader = new System.IO.StringReader(xmlNamespacesCleanedCode);
                 while (true)
                 {
-                    // Read only detects the end of input. The character it consumes is not part of
-                    // text.
-                    int actualCharacter = reader.Read();
+                    // Peek only detects the end of input. It consumes nothing, so text holds the
+                    // whole line.
+                    int actualCharacter = reader.Peek();
                     if (actualCharacter == -1)
                     {
                         break;
@@ -270,7 +270,7 @@ namespace DevExpress.Xpf.Projects.Design.XAMLValidation
             int lineCount = 0;
             while (true)
             {
-                int actualChar = r.Read();
+                int actualChar = r.Peek();
                 if (actualChar == -1)
                 {
                     break;
