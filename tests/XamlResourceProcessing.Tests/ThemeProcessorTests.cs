@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using System.Xml.XPath;
+using DevExpress.Build.XamlResourceProcessing.XamlProcessors;
 using DevExpress.ThemeDesigner.Themes;
 using DevExpress.Xpf.ThemeDesigner;
 using Xunit;
@@ -55,7 +56,7 @@ namespace XamlResourceProcessing.Tests {
         public void FindColorPositionFindsOnlyExistingPaths() {
             using(var project = new TempProject()) {
                 string file = project.Write("Page.xaml", ThemeProject.Xaml("PageBrush", "#FF0000FF", "Sky page"));
-                Assert.NotNull(ThemeProcessor.FindColorPosition(file, "//*[@x:Key='PageBrush']/@Color", null));
+                Assert.Equal(new XamlPositionInfo(file, 6, 40), ThemeProcessor.FindColorPosition(file, "//*[@x:Key='PageBrush']/@Color", null));
                 Assert.Null(ThemeProcessor.FindColorPosition(file, "//*[@x:Key='Missing']/@Color", null));
             }
         }

@@ -610,11 +610,10 @@ namespace DevExpress.Xpf.ThemeDesigner
 
 
         /// <summary>
-        /// Returns null when the path matches nothing. Line info is present only if the loader kept
-        /// it; plain XDocument.Load does not, so the position can come back as zeros.
+        /// Returns null when the path matches nothing.
         /// </summary>
         public static XamlPositionInfo FindColorPosition(string file, string colorPath, ColorScheme scheme) {
-            var doc = XDocument.Load(file);
+            var doc = XDocument.Load(file, LoadOptions.SetLineInfo);
             var xamlManager = ThemeProcessorXmlHelper.CreateNamespaceManager(doc);
             var root = doc.Descendants().First();
             var items = (System.Collections.IEnumerable)root.XPathEvaluate(colorPath, xamlManager);
