@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using DevExpress.Build.XamlResourceProcessing;
+using DevExpress.Xpf.Projects.Design.XAMLTransforming;
 using DevExpress.Xpf.Projects.Design.XAMLValidation;
 using Microsoft.Build.Framework;
 using Microsoft.Build.Utilities;
@@ -89,7 +90,7 @@ namespace XamlResourceProcessing.Tests {
                 project.Write("Faulty.xaml", faulty);
                 project.Write("SkippedFaulty.xaml", faulty);
                 project.Write("Clean.xaml", "<Grid Margin=\"2\"/>");
-                project.Write("XamlValidation.conf", "<XamlValidation><Exclude>Skipped</Exclude></XamlValidation>");
+                project.Write("XamlValidation.conf", "<XamlValidation><Exclude>Skipped</Exclude><Exclude>Obsolete</Exclude></XamlValidation>");
                 var engine = new BuildEngine();
                 var task = new XAMLValidationTask { BuildEngine = engine, InputFiles = new ITaskItem[] { new TaskItem("Faulty.xaml"), new TaskItem("SkippedFaulty.xaml"), new TaskItem("Clean.xaml"), new TaskItem("Clean.cs") } };
                 Assert.True(task.Execute());
@@ -99,7 +100,25 @@ namespace XamlResourceProcessing.Tests {
                     "Faulty.xaml:5:" + XAMLValidationConstants.MarginWarningText,
                     "Faulty.xaml:8:" + XAMLValidationConstants.PaddingWarningText
                 }, engine.Warnings.Select(e => e.File + ":" + e.LineNumber + ":" + e.Message));
+
+                project.Write("XamlValidation.conf", "<XamlValidation/>");
+                engine = new BuildEngine();
+                task = new XAMLValidationTask { BuildEngine = engine, InputFiles = task.InputFiles };
+                Assert.True(task.Execute());
+                Assert.Equal(new[] { "Faulty.xaml", "SkippedFaulty.xaml" }, engine.Errors.Select(e => e.File));
             }
+        }
+
+        [Fact]
+        public void ValidationWriterExpandsMarkedFullNames() {
+            var text = new StringWriter();
+            using(var writer = new XmlnsProcessingWriter(text)) {
+                writer.WriteStartElement("", "Style", "");
+                writer.WriteAttributeString("", "Key", "", "{k:Key ResourceKey={x:Null}, FullName=_inlineNamespacePrefix_Button}");
+                writer.WriteAttributeString("", "BasedOn", "", "{k:Key FullName=_inlineNamespacePrefix_Label");
+                writer.WriteEndElement();
+            }
+            Assert.Equal(@"<Style Key=""{k:Key ResourceKey={x:Null}, FullName=System.Windows.Controls.Button}"" BasedOn=""{k:Key FullName=System.Windows.Controls.Label"" />", text.ToString());
         }
     }
 }

@@ -129,15 +129,17 @@ namespace DevExpress.Xpf.Projects.Design.XAMLTransforming
                     replacedText = replacedText.Replace(prefix + ":", myString + ".");
                 }
 
-                // The value after "FullName=", up to the first '}', is replaced by its full type
-                // name when it is a known control. For example, "FullName=Button}" gives
+                // The value after "FullName=", up to the next '}' or the end, is replaced by its
+                // full type name when it is a known control. For example, "FullName=Button}" gives
                 // System.Windows.Controls.Button.
                 string cmpStr = "FullName=";
                 int i = replacedText.IndexOf(cmpStr);
                 if (i >= 0)
                 {
                     int j = i + cmpStr.Length;
-                    int k = replacedText.IndexOf("}");
+                    int k = replacedText.IndexOf("}", j);
+                    if (k < 0)
+                        k = replacedText.Length;
                     string s = replacedText.Substring(j, k - j);
                     if (standardControls.ContainsKey(s))
                         replacedText = replacedText.Replace(s, standardControls[s]);

@@ -102,14 +102,14 @@ namespace DevExpress.Xpf.Projects.Design.XAMLValidation
                     }
                 }
             }
-            ArrayList removedList = new ArrayList();
+            ArrayList removedList = new ArrayList(fileList);
             foreach (string exPath in excludeXMLPathes)
             {
                 foreach (object obj in fileList)
                 {
                     if (exPath != string.Empty)
-                        if (!obj.ToString().Contains(exPath))
-                            removedList.Add(obj);
+                        if (obj.ToString().Contains(exPath))
+                            removedList.Remove(obj);
                 }
             }
             fileList = removedList;
