@@ -36,7 +36,7 @@ namespace ThemeSources {
         public IEnumerable<string> ExcludeMarkupFiles { get; private set; }
         /// <summary>
         /// Collects the Mask attribute of every element with the given name, at any depth, in
-        /// document order. An element without a Mask attribute adds null. Empty input gives an
+        /// document order. An element without a Mask attribute is skipped. Empty input gives an
         /// empty array.
         /// </summary>
         string[] ReadMasks(string rawXml, string name) {
@@ -45,7 +45,7 @@ namespace ThemeSources {
             List<string> result = new List<string>();
             using(var xmlReader = GetXmlReader(rawXml)) {
                 while(xmlReader.Read()) {
-                    if(xmlReader.NodeType == XmlNodeType.Element && xmlReader.Name == name) {
+                    if(xmlReader.NodeType == XmlNodeType.Element && xmlReader.Name == name && xmlReader.GetAttribute("Mask") != null) {
                         result.Add(xmlReader.GetAttribute("Mask"));
                     }
                 }
@@ -86,14 +86,13 @@ namespace ThemeSources {
             return path + Path.DirectorySeparatorChar.ToString() + ConfigFile;
         }
         /// <summary>
-        /// Takes the directory name of the path and then the parent of that directory. For example,
-        /// C:\a\b\c gives C:\a.
+        /// Takes the parent of the directory. For example, C:\a\b\c gives C:\a\b.
         /// </summary>
         string GetParentPath(string path) {
             string dir = Path.GetDirectoryName(path);
             if(string.IsNullOrEmpty(dir))
                 return null;
-            DirectoryInfo parent = Directory.GetParent(dir);
+            DirectoryInfo parent = Directory.GetParent(path);
             return parent != null ? parent.FullName : null;
         }
     }
@@ -174,11 +173,12 @@ namespace ThemeSources {
             return false;
         }
         /// <summary>
-        /// Only '*' is translated, and other regex characters keep their meaning. For example,
-        /// "*.Tests.dll" becomes "^(.*?).Tests.dll$", where each '.' matches any character.
+        /// Only '*' is translated and '\' is taken as a path separator; other regex characters keep
+        /// their meaning. For example, "*.Tests.dll" becomes "^(.*?).Tests.dll$", where each '.'
+        /// matches any character.
         /// </summary>
         static string ConvertToRegEx(string mask) {
-            return "^" + mask.Replace("*", "(.*?)") + "$";
+            return "^" + mask.Replace("\\", "\\\\").Replace("*", "(.*?)") + "$";
         }
         protected virtual bool ExcludeReference(ITaskItem referenceItem, string identity) {
             return false;

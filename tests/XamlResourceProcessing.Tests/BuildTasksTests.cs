@@ -65,9 +65,10 @@ namespace XamlResourceProcessing.Tests {
                 Assert.True(task.Execute());
                 var output = task.OutputPages[0];
                 Assert.Equal("Theme", output.GetMetadata("Kind"));
-                Assert.Equal(output.ItemSpec, output.GetMetadata("Link"));
+                Assert.Equal(@"Themes\Page.xaml", output.GetMetadata("Link"));
                 Assert.Equal(@"<Grid xmlns:dxc=""http://schemas.devexpress.com/winfx/21.2/xaml/core"" xmlns:l=""clr-namespace:L;assembly=DevExpress.Xpf.Core.v21.2"" xmlns:d=""clr-namespace:D;assembly=My.DesignTools;component""/>", File.ReadAllText(output.ItemSpec));
                 Assert.Equal(project.PathOf(@"out\Linked.xaml"), task.OutputPages[1].ItemSpec);
+                Assert.Equal("Linked.xaml", task.OutputPages[1].GetMetadata("Link"));
 
                 task.References = new ITaskItem[] { new TaskItem("System.dll") };
                 Assert.Throws<InvalidOperationException>(() => task.Execute());
@@ -97,9 +98,9 @@ namespace XamlResourceProcessing.Tests {
             using(var project = new TempProject()) {
                 var engine = new BuildEngine();
                 var task = new RecordingThemeSourcesTask {
-                    BuildEngine = engine, MSBuildProjectDirectory = project.Dir,
+                    BuildEngine = engine, MSBuildProjectDirectory = project.PathOf("Theme"),
                     References = new ITaskItem[] { new TaskItem("Theme.Tests.dll"), new TaskItem("System.dll") },
-                    CodeFiles = new ITaskItem[] { new TaskItem("Form.Designer.cs"), new TaskItem("Form.cs") },
+                    CodeFiles = new ITaskItem[] { new TaskItem(@"Forms\Form.Designer.cs"), new TaskItem("Form.Designer.cs") },
                     MarkupFiles = new ITaskItem[] { new TaskItem("Old.xaml"), new TaskItem("New.xaml") }
                 };
                 Assert.True(task.Execute());
@@ -112,12 +113,12 @@ namespace XamlResourceProcessing.Tests {
   </configSections>
   <ThemeSources>
     <ExcludeReference Mask=""Tests""/>
-    <ExcludeCode Mask=""*.Designer.cs""/>
+    <ExcludeCode Mask=""Forms\*.Designer.cs""/>
     <ExcludeMarkup Mask=""Old""/>
   </ThemeSources>
 </configuration>");
                 Assert.True(task.Execute());
-                Assert.Equal(new[] { "reference Theme.Tests.dll", "code Form.Designer.cs", "markup Old.xaml" }, task.Handed);
+                Assert.Equal(new[] { "reference Theme.Tests.dll", @"code Forms\Form.Designer.cs", "markup Old.xaml" }, task.Handed);
                 var excluded = engine.Messages.Select(m => m.Message).Where(m => m.Contains("was excluded"));
                 Assert.Equal(new[] { "The taskItem Theme.Tests.dll was excluded from project.", "The taskItem Old.xaml was excluded from project." }, excluded);
             }

@@ -78,7 +78,7 @@ namespace DevExpress.Build.XamlResourceProcessing.DesignTime
             }
             var result = new TaskItem(outputPath);
             page.CopyMetadataTo(result);
-            result.SetMetadata("Link", outputPath);
+            result.SetMetadata("Link", linkItem);
             return result;
         }
     }
