@@ -41,12 +41,12 @@ namespace DevExpress.Build.XamlResourceProcessing {
                 // OutputPath is concatenated without a separator, so it must end with a path
                 // separator.
                 var corePath = this.OutputPath + GetCoreDllName();
-                // The resolver is removed only on success. After an exception it stays attached to
-                // the AppDomain.
+                // The resolver is removed again on success and after an exception.
                 AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
                 WriteMethodInitializer(corePath);
                 AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
             } catch (Exception ex) {
+                AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
                 Error = ex.Message;
                 Log.LogError("Patching Default Theme Failed. " + ex.Message);
                 return true;

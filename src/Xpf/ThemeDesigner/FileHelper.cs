@@ -82,8 +82,7 @@ namespace DevExpress.Xpf.ThemeDesigner {
         }
 
         /// <summary>
-        /// Returns false when the file is missing. The result comes from the local flag, not the
-        /// disk, so it is true even when SetAttributes fails.
+        /// Returns false when the file is missing or its read-only flag cannot be cleared.
         /// </summary>
         public static bool ResetReadOnly(string path) {
             if (!File.Exists(path))
@@ -97,7 +96,9 @@ namespace DevExpress.Xpf.ThemeDesigner {
             try {
                 File.SetAttributes(path, attributes);
             }
-            catch {}
+            catch {
+                return false;
+            }
             return (attributes & FileAttributes.ReadOnly) == 0;
         }
 

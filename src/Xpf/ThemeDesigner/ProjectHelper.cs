@@ -11,7 +11,7 @@ namespace DevExpress.Xpf.ThemeDesigner
             if (string.IsNullOrEmpty(slnPath))
                 return null;
 
-            var csProjPath = Regex.Replace(slnPath, @"\.sln", ".csproj", RegexOptions.IgnoreCase);
+            var csProjPath = Regex.Replace(slnPath, @"\.sln$", ".csproj", RegexOptions.IgnoreCase);
             return File.Exists(csProjPath) ? csProjPath : null;
         }
 

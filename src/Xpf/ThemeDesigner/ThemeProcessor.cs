@@ -818,7 +818,7 @@ namespace DevExpress.Xpf.ThemeDesigner
             XNamespace x = ThemeProcessor.xNamespace;
             XName xKey = x + "Key";
             var themeNameAttributes = xaml.Elements.Where(e => {
-                if(string.IsNullOrEmpty(e.Value)) return false;
+                if(string.IsNullOrEmpty((string)e.Attribute(xKey))) return false;
                 var keyAttribute = e.Attribute(xKey);
                 if(keyAttribute == null) return false;
                 string keyValue = keyAttribute.Value;

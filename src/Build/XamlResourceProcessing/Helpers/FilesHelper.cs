@@ -109,13 +109,13 @@ namespace DevExpress.Build.XamlResourceProcessing.Helpers
             // Lower-casing the whole path means ".XAML" also becomes ".baml", and any ".xaml"
             // elsewhere in the path is replaced as well.
             return Path.Combine(bamlsBaseDir, relPath).
-                ToLower(CultureInfo.CurrentUICulture).Replace(".xaml", ".baml");
+                ToLower(CultureInfo.InvariantCulture).Replace(".xaml", ".baml");
         }
 
         public static string GetBamlFilePath(string xamlFilePath, string bamlsBaseDir)
         {
             return Path.Combine(bamlsBaseDir, xamlFilePath).
-                ToLower(CultureInfo.CurrentUICulture).Replace(".xaml", ".baml");
+                ToLower(CultureInfo.InvariantCulture).Replace(".xaml", ".baml");
         }
 
         public static string GetFullFileName(string relativeFileName)

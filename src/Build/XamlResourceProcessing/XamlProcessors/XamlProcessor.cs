@@ -686,6 +686,7 @@ namespace DevExpress.Build.XamlResourceProcessing.XamlProcessors {
                 if (!table.ContainsKey(data))
                     table.Add(data, true);
             }
+            reader.Dispose();
         }
 
         public bool Contains(string name)
@@ -716,6 +717,7 @@ namespace DevExpress.Build.XamlResourceProcessing.XamlProcessors {
             MD5 md5Hash = MD5.Create();
 
             byte[] data = md5Hash.ComputeHash(Encoding.UTF8.GetBytes(input));
+            md5Hash.Dispose();
 
             StringBuilder sb = new StringBuilder();
 

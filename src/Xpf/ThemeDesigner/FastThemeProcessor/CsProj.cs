@@ -127,7 +127,7 @@ namespace DevExpress.Xpf.ThemeDesigner.FastThemeProcessor {
             return filePathList.Count == 0 ? null : filePathList.ToArray();
         }
         private void CollectFilePaths(string root, IEnumerable<XAttribute> files, List<string> result) {
-            foreach(var file in files) {
+            foreach(var file in files.Where(x => x != null)) {
                 var include = file.Value;
                 var path = System.IO.Path.Combine(root, include);
 

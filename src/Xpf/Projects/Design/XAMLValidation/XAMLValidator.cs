@@ -235,8 +235,8 @@ namespace DevExpress.Xpf.Projects.Design.XAMLValidation
             int sourceCodeLineCount = 0;
             int xmlNamespacesCleanedCodeLineCount = 0;
 
-            StreamReader reader = new StreamReader(validationFileName);
-            sourceCodeLineCount = GetLines(reader);
+            using (StreamReader reader = new StreamReader(validationFileName))
+                sourceCodeLineCount = GetLines(reader);
 
             XAMLTransformer transform = new XAMLTransformer("DevExpress.Build.XamlResourceProcessing.XSLT.validation.xslt");
             MemoryStream memStr = new MemoryStream();
