@@ -37,7 +37,7 @@ namespace DevExpress.Build.XamlResourceProcessing
             {
                 // Disposing the reader and writer flushes the writer, so the builder is read only
                 // after the using block.
-                transformer.Transfrom(reader, writer);
+                transformer.Transform(reader, writer);
             }
             return resultString.ToString();
         }

@@ -135,7 +135,7 @@ namespace DevExpress.Build.XamlResourceProcessing
                 // The stylesheet is loaded again for every page, unlike XamlBorderPatcherTask2,
                 // which shares one transformer.
                 XAMLTransformer xamlTransformer = new XAMLTransformer(path);
-                xamlTransformer.Transfrom(reader, writer);
+                xamlTransformer.Transform(reader, writer);
             }
 
         }

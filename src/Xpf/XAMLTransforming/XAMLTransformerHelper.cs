@@ -15,8 +15,8 @@ namespace DevExpress.Xpf.XAMLTransforming {
             using(var reader = new XmlTextReader(source)) {
                 reader.XmlResolver = null;
                 XmlTextWriter writer = new XmlTextWriter(output, new UTF8Encoding());
-                XAMLTransformer transeformer = new XAMLTransformer("DevExpress.Build.XamlResourceProcessing.XSLT.PackXaml.xslt");
-                transeformer.Transfrom(reader, writer);
+                XAMLTransformer transformer = new XAMLTransformer("DevExpress.Build.XamlResourceProcessing.XSLT.PackXaml.xslt");
+                transformer.Transform(reader, writer);
             }
         }
     }

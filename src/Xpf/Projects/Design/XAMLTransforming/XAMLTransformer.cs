@@ -22,7 +22,7 @@ namespace DevExpress.Xpf.Projects.Design.XAMLTransforming
     public class XAMLTransformer
     {
 
-        private XslCompiledTransform xsct;
+        private XslCompiledTransform compiledTransform;
         /// <summary>
         /// Compiled transforms are shared across all instances, keyed by resource name, so each
         /// stylesheet is compiled once per process. The lock guards the cache when several tasks
@@ -33,9 +33,9 @@ namespace DevExpress.Xpf.Projects.Design.XAMLTransforming
         {
             lock (cache)
             {
-                if (!cache.TryGetValue(transformUri, out xsct))
+                if (!cache.TryGetValue(transformUri, out compiledTransform))
                 {
-                    xsct = new XslCompiledTransform();
+                    compiledTransform = new XslCompiledTransform();
                     // Enables both the document() function and embedded script blocks in the
                     // loaded stylesheets.
                     XsltSettings settings = new XsltSettings(true, true);
@@ -46,10 +46,10 @@ namespace DevExpress.Xpf.Projects.Design.XAMLTransforming
 
                         using (XmlTextReader xr = new XmlTextReader(stream))
                         {
-                            xsct.Load(xr, settings, resolver);
+                            compiledTransform.Load(xr, settings, resolver);
                         }
                     }
-                    cache.Add(transformUri, xsct);
+                    cache.Add(transformUri, compiledTransform);
                 }
             }
         }
@@ -64,12 +64,12 @@ namespace DevExpress.Xpf.Projects.Design.XAMLTransforming
         }
 
         XsltArgumentList xsltArgumentList;
-        public void Transfrom(XmlReader source, XmlWriter target)
+        public void Transform(XmlReader source, XmlWriter target)
         {
             if (xsltArgumentList == null)
-                xsct.Transform(source, target);
+                compiledTransform.Transform(source, target);
             else
-                xsct.Transform(source, xsltArgumentList, target);
+                compiledTransform.Transform(source, xsltArgumentList, target);
         }
         public XsltArgumentList XsltArgumentList { get { if (xsltArgumentList == null) xsltArgumentList = new XsltArgumentList(); return xsltArgumentList; } }
 

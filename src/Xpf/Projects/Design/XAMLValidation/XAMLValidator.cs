@@ -247,7 +247,7 @@ namespace DevExpress.Xpf.Projects.Design.XAMLValidation
                 {
                     source.XmlResolver = null;
                     XmlnsProcessingWriter target = new XmlnsProcessingWriter(memStr, System.Text.Encoding.UTF8);
-                    transform.Transfrom(source, target);
+                    transform.Transform(source, target);
                 }
             }
 
