@@ -20,17 +20,17 @@ namespace DevExpress.Build.XamlResourceProcessing.XamlProcessors {
     public class XamlProcessor {
         private const string XmlnsCorePrefix = "dxcore_unique_xmlns";
         private const string XmlnsCoreValue = "http://schemas.devexpress.com/winfx/2008/xaml/core";
-        private static readonly XNamespace cs = "colorscheme_ignorable_uri";
+        private static readonly XNamespace cs = csValue;
         private static readonly XName csName = cs + "Name";
         private static readonly Regex reColorHexValue = new Regex("^\\#[0-9a-fA-F]+$");
         private const string XamlPositionPropertyName = "BlendHelper2.ThemeInfo";
-        private const string XPPNForNonDependencyObject = "ThemeInfo";
+        private const string XamlPositionPropertyNameForNonDependencyObject = "ThemeInfo";
         /// <summary>
-        /// A key that is defined by two different owners is moved from keyToOwner into fDuplicates,
+        /// A key that is defined by two different owners is moved from keyToOwner into duplicates,
         /// so it never resolves to either owner.
         /// </summary>
         private Dictionary<KeyInfo, NavigationInfo> keyToOwner;
-        private Dictionary<KeyInfo, KeyInfo> fDuplicates;
+        private Dictionary<KeyInfo, KeyInfo> duplicates;
         private List<KeyInfo> unresolvedKeys;
         private List<KeyInfo> undefinedKeys;
 
@@ -49,7 +49,7 @@ namespace DevExpress.Build.XamlResourceProcessing.XamlProcessors {
         public XamlProcessor() {
             ThemeInfo = new ThemeInfo();
             keyToOwner = new Dictionary<KeyInfo, NavigationInfo>();
-            fDuplicates = new Dictionary<KeyInfo, KeyInfo>();
+            duplicates = new Dictionary<KeyInfo, KeyInfo>();
             unresolvedKeys = new List<KeyInfo>();
             undefinedKeys = new List<KeyInfo>();
 
@@ -119,7 +119,7 @@ namespace DevExpress.Build.XamlResourceProcessing.XamlProcessors {
         private XDocument Load(Stream sourceStream) {
             // XmlResolver is null, so the reader never fetches external DTDs or entities.
             using (XmlReader reader = new XmlTextReader(sourceStream) { XmlResolver = null }) {
-                // SetLineInfo is required because CreateXamlPosition casts each node to
+                // SetLineInfo is required because CreateXamlPosition reads each node as
                 // IXmlLineInfo.
                 return XDocument.Load(reader, LoadOptions.SetLineInfo);
             }
@@ -194,9 +194,9 @@ namespace DevExpress.Build.XamlResourceProcessing.XamlProcessors {
         }
 
         private Node CreateRenderTemplateInfo(XElement element, string relativeElementPath) {
-            RenderTemplateInfo resourceInfo = new RenderTemplateInfo();
-            UpdateKeys(element, relativeElementPath, resourceInfo);
-            return resourceInfo;
+            RenderTemplateInfo renderTemplateInfo = new RenderTemplateInfo();
+            UpdateKeys(element, relativeElementPath, renderTemplateInfo);
+            return renderTemplateInfo;
         }
 
         private void AddCoreNamespace(XDocument xamlDoc) {
@@ -206,11 +206,11 @@ namespace DevExpress.Build.XamlResourceProcessing.XamlProcessors {
         }
 
         private XamlPositionInfo CreateXamlPosition(XObject obj, string relativeElementPath) {
-            IXmlLineInfo lineInfo = (IXmlLineInfo)obj;
+            IXmlLineInfo lineInfo = obj;
             return new XamlPositionInfo(relativeElementPath, lineInfo.LineNumber, lineInfo.LinePosition);
         }
 
-        private void AddXamlPositionProperty(XElement element, string relativeElementPath, Node parent, bool isDendensyObject) {
+        private void AddXamlPositionProperty(XElement element, string relativeElementPath, Node parent, bool isDependencyObject) {
             var posInfo = CreateXamlPosition(element, relativeElementPath);
             // Later elements at the same position overwrite earlier ones; the value is the
             // enclosing template or style node, or the file node if there is none.
@@ -218,7 +218,7 @@ namespace DevExpress.Build.XamlResourceProcessing.XamlProcessors {
             XNamespace coreNamespace = XmlnsCoreValue;
             // A dependency object gets the attached property in the core namespace; any other
             // object gets a plain unqualified ThemeInfo attribute.
-            element.SetAttributeValue(isDendensyObject ? coreNamespace + XamlPositionPropertyName : XPPNForNonDependencyObject, posInfo.ToString());
+            element.SetAttributeValue(isDependencyObject ? coreNamespace + XamlPositionPropertyName : XamlPositionPropertyNameForNonDependencyObject, posInfo.ToString());
         }
 
         private XamlFileInfo CreateXamlFileInfo(string relativeElementPath)
@@ -256,9 +256,9 @@ namespace DevExpress.Build.XamlResourceProcessing.XamlProcessors {
         }
 
         private Node CreateItemsPanelTemplateInfo(XElement element, string relativeElementPath) {
-            ItemsPanelTemplateInfo pnlTemplateInfo = new ItemsPanelTemplateInfo();
-            UpdateKeys(element, relativeElementPath, pnlTemplateInfo);
-            return pnlTemplateInfo;
+            ItemsPanelTemplateInfo itemsPanelTemplateInfo = new ItemsPanelTemplateInfo();
+            UpdateKeys(element, relativeElementPath, itemsPanelTemplateInfo);
+            return itemsPanelTemplateInfo;
         }
 
         private void UpdateSource(XElement element, ResourceDictionaryInfo info) {
@@ -298,7 +298,7 @@ namespace DevExpress.Build.XamlResourceProcessing.XamlProcessors {
         private void AddKeyOwner(KeyInfo key, NavigationInfo info) {
             // Once a key has been marked duplicate, later definitions of it are ignored, so it
             // never becomes resolvable again.
-            if (fDuplicates.ContainsKey(key))
+            if (duplicates.ContainsKey(key))
                 return;
             if (!keyToOwner.ContainsKey(key)) {
                 keyToOwner.Add(key, info);
@@ -306,7 +306,7 @@ namespace DevExpress.Build.XamlResourceProcessing.XamlProcessors {
                 // A repeat registration by the same owner is ignored; only a different owner turns
                 // the key into a duplicate.
                 if (!keyToOwner[key].Equals(info)) {
-                    fDuplicates.Add(key, key);
+                    duplicates.Add(key, key);
                     keyToOwner.Remove(key);
                 }
 
@@ -314,8 +314,8 @@ namespace DevExpress.Build.XamlResourceProcessing.XamlProcessors {
         }
 
         private void UpdateUsedKeys(XElement element, string relativeElementPath, NavigationInfo info) {
-            var elements = element.Descendants().SelectMany(e => e.Attributes());
-            foreach (var attribute in elements) {
+            var attributes = element.Descendants().SelectMany(e => e.Attributes());
+            foreach (var attribute in attributes) {
                 var keyInfo = Parser.ParseResource(attribute.Value);
                 if (keyInfo != null) {
                     keyInfo.XamlPosition = CreateXamlPosition(attribute, relativeElementPath);
@@ -337,11 +337,11 @@ namespace DevExpress.Build.XamlResourceProcessing.XamlProcessors {
         private void UpdateSetters(XElement element, string relativeElementPath, StyleInfo info) {
             // The Setter name match is case-insensitive, and setters without a Property attribute
             // are skipped.
-            var elements = element.Descendants().Where(e => string.Compare(e.Name.LocalName, "Setter", true) == 0).
+            var setters = element.Descendants().Where(e => string.Compare(e.Name.LocalName, "Setter", true) == 0).
                 Where(e => e.Attribute("Property") != null);
-            foreach (var o in elements) {
-                string property = o.Attribute("Property").Value;
-                var xamlInfo = CreateXamlPosition(o, relativeElementPath);
+            foreach (var setter in setters) {
+                string property = setter.Attribute("Property").Value;
+                var xamlInfo = CreateXamlPosition(setter, relativeElementPath);
                 SetterInfo setterInfo = new SetterInfo(property, xamlInfo);
                 info.Setters.Add(setterInfo);
             }
@@ -455,7 +455,7 @@ namespace DevExpress.Build.XamlResourceProcessing.XamlProcessors {
         {
             // Any non-empty Color or SolidColorBrush element qualifies; its text is not validated
             // like the attribute values are.
-            return doc.Descendants().Where(e => (e.Name.LocalName == "Color" || e.Name.LocalName == "SolidColorBrush") && !string.IsNullOrEmpty(e.Value)); ;
+            return doc.Descendants().Where(e => (e.Name.LocalName == "Color" || e.Name.LocalName == "SolidColorBrush") && !string.IsNullOrEmpty(e.Value));
         }
 
         /// <summary>
@@ -517,17 +517,16 @@ namespace DevExpress.Build.XamlResourceProcessing.XamlProcessors {
         {
             // If no "x" prefix is in scope this passes a null namespace, and the lookup becomes an
             // unqualified Key attribute.
-            var defaultNs = element.GetNamespaceOfPrefix("x");
-            var attrubuteValue = GetAttributeValue(element, defaultNs, "Key");
-            return attrubuteValue;
+            var xNamespace = element.GetNamespaceOfPrefix("x");
+            return GetAttributeValue(element, xNamespace, "Key");
         }
 
         private string GetCsNameValue(XElement element)
         {
-            var attrubute = element.Attribute(csName);
-            if ((attrubute == null || string.IsNullOrEmpty(attrubute.Value)))
+            var attribute = element.Attribute(csName);
+            if ((attribute == null || string.IsNullOrEmpty(attribute.Value)))
                 return null;
-            return attrubute.Value;
+            return attribute.Value;
         }
 
         /// <summary>
@@ -553,8 +552,8 @@ namespace DevExpress.Build.XamlResourceProcessing.XamlProcessors {
 
         private string GetNameValue(XElement element)
         {
-            var defaultNs = element.GetNamespaceOfPrefix("x");
-            var xValue = GetAttributeValue(element, defaultNs, "Name");
+            var xNamespace = element.GetNamespaceOfPrefix("x");
+            var xValue = GetAttributeValue(element, xNamespace, "Name");
             return (xValue != null) ? xValue : GetAttributeValue(element, null, "Name");
         }
 
