@@ -21,7 +21,7 @@ namespace DevExpress.Xpf.Projects.Design.XAMLTransforming
         /// The stylesheet puts this marker in front of a prefixed type name whose prefix must be
         /// expanded into a CLR namespace.
         /// </summary>
-        private string magicString = "_inlineNamespacePrefix_";
+        private string inlineNamespacePrefixMarker = "_inlineNamespacePrefix_";
 
         /// <summary>
         /// Resource references that start with these strings are written out as plain "#" color
@@ -42,18 +42,18 @@ namespace DevExpress.Xpf.Projects.Design.XAMLTransforming
 
         protected void FillStandardControls()
         {
-            string[] standardControlCollection1 = new string[] { 
+            string[] controls = new string[] { 
                 "Button", "ListBoxItem", "GroupBox", "TabControl", "Separator", "ListBox",
                 "ScrollViewer", "TabItem", "Slider",  "RadioButton", "Label", "ToolTip", "Page"
                 };
 
-            string[] standardControlCollection2 = new string[] { 
+            string[] primitiveControls = new string[] { 
                 "ToggleButton", "RepeatButton", "ScrollBar"
                 };
-            foreach (string s in standardControlCollection1)
+            foreach (string s in controls)
                 standardControls.Add(s, "System.Windows.Controls." + s);
 
-            foreach (string s in standardControlCollection2)
+            foreach (string s in primitiveControls)
                 standardControls.Add(s, "System.Windows.Controls.Primitives." + s);
 
             // Keys that are not plain control names have the form namespace URI, then ".", then
@@ -79,7 +79,7 @@ namespace DevExpress.Xpf.Projects.Design.XAMLTransforming
         }
 
         Dictionary<string, string> prefixRemap = new Dictionary<string, string>();
-        string currentlyWritingNamespace = string.Empty;
+        string currentlyWritingPrefix = string.Empty;
 
         /// <summary>
         /// When the previous call was WriteStartAttribute for an xmlns declaration, this text is
@@ -89,11 +89,11 @@ namespace DevExpress.Xpf.Projects.Design.XAMLTransforming
         {
             if (isWritingNamespace)
             {
-                string cmpString;
+                string declaredNamespace;
                 if (NamespacesReplacementTable.ContainsKey(text))
-                    cmpString = NamespacesReplacementTable[text];
+                    declaredNamespace = NamespacesReplacementTable[text];
                 else
-                    cmpString = text;
+                    declaredNamespace = text;
 
                 // If an earlier prefix maps to the same namespace, either directly or through the
                 // replacement table, later uses of that earlier prefix are written with the newly
@@ -101,48 +101,48 @@ namespace DevExpress.Xpf.Projects.Design.XAMLTransforming
                 foreach (KeyValuePair<string, string> item in knownNamespaces)
                 {
                     string managedNS;
-                    if (item.Value == cmpString || (NamespacesReplacementTable.TryGetValue(item.Value, out managedNS) && managedNS == cmpString))
-                        prefixRemap[item.Key] = currentlyWritingNamespace;
+                    if (item.Value == declaredNamespace || (NamespacesReplacementTable.TryGetValue(item.Value, out managedNS) && managedNS == declaredNamespace))
+                        prefixRemap[item.Key] = currentlyWritingPrefix;
                 }
-                knownNamespaces.Add(currentlyWritingNamespace, text);
+                knownNamespaces.Add(currentlyWritingPrefix, text);
                 isWritingNamespace = false;
             }
 
             // Example: "{x:Type _inlineNamespacePrefix_local:Foo}", with local declared as
             // "clr-namespace:My.Ns;assembly=A", becomes "{x:Type My.Ns.Foo}". The prefix is read
             // up to the last ':'.
-            if (text.Contains(magicString))
+            if (text.Contains(inlineNamespacePrefixMarker))
             {
-                int p = text.IndexOf(magicString) + magicString.Length;
+                int prefixStart = text.IndexOf(inlineNamespacePrefixMarker) + inlineNamespacePrefixMarker.Length;
                 string prefix = string.Empty;
-                if (text.LastIndexOf(':') > p)
-                    prefix = text.Substring(p, text.LastIndexOf(':') - p);
+                if (text.LastIndexOf(':') > prefixStart)
+                    prefix = text.Substring(prefixStart, text.LastIndexOf(':') - prefixStart);
 
-                string replacedText = text.Replace(magicString, string.Empty);
+                string replacedText = text.Replace(inlineNamespacePrefixMarker, string.Empty);
                 if (knownNamespaces.ContainsKey(prefix))
                 {
-                    string myString = knownNamespaces[prefix];
-                    myString = myString.Replace("clr-namespace:", string.Empty);
-                    if (myString.Contains(";"))
-                        myString = myString.Substring(0, myString.LastIndexOf(";"));
+                    string clrNamespace = knownNamespaces[prefix];
+                    clrNamespace = clrNamespace.Replace("clr-namespace:", string.Empty);
+                    if (clrNamespace.Contains(";"))
+                        clrNamespace = clrNamespace.Substring(0, clrNamespace.LastIndexOf(";"));
 
-                    replacedText = replacedText.Replace(prefix + ":", myString + ".");
+                    replacedText = replacedText.Replace(prefix + ":", clrNamespace + ".");
                 }
 
                 // The value after "FullName=", up to the next '}' or the end, is replaced by its
                 // full type name when it is a known control. For example, "FullName=Button}" gives
                 // System.Windows.Controls.Button.
-                string cmpStr = "FullName=";
-                int i = replacedText.IndexOf(cmpStr);
+                string fullNameAssignment = "FullName=";
+                int i = replacedText.IndexOf(fullNameAssignment);
                 if (i >= 0)
                 {
-                    int j = i + cmpStr.Length;
+                    int j = i + fullNameAssignment.Length;
                     int k = replacedText.IndexOf("}", j);
                     if (k < 0)
                         k = replacedText.Length;
-                    string s = replacedText.Substring(j, k - j);
-                    if (standardControls.ContainsKey(s))
-                        replacedText = replacedText.Replace(s, standardControls[s]);
+                    string typeName = replacedText.Substring(j, k - j);
+                    if (standardControls.ContainsKey(typeName))
+                        replacedText = replacedText.Replace(typeName, standardControls[typeName]);
                 }
                 base.WriteString(replacedText);
                 return;
@@ -195,7 +195,7 @@ namespace DevExpress.Xpf.Projects.Design.XAMLTransforming
             // written out but not tracked.
             if (prefix == "xmlns" && !knownNamespaces.ContainsKey(localName))
             {
-                currentlyWritingNamespace = localName;
+                currentlyWritingPrefix = localName;
                 isWritingNamespace = true;
             }
 
