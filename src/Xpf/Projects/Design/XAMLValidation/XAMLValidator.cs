@@ -41,23 +41,23 @@ namespace DevExpress.Xpf.Projects.Design.XAMLValidation
 
 		public override bool Execute()
 		{
-			ArrayList filteredResourses = new ArrayList();
+			ArrayList filteredResources = new ArrayList();
 			foreach (ITaskItem item in inputResources)
 			{
 				if (item.ToString().EndsWith(".xaml"))
-					filteredResourses.Add(item);
+					filteredResources.Add(item);
 			}
 
 			if (inputPages != null)
 			{
 				foreach (ITaskItem item in inputPages)
 				{
-					if (filteredResourses.Contains(item))
-						filteredResourses.Remove(item);
+					if (filteredResources.Contains(item))
+						filteredResources.Remove(item);
 				}
 			}
 
-			outputPages = (ITaskItem[])filteredResourses.ToArray(typeof(ITaskItem));
+			outputPages = (ITaskItem[])filteredResources.ToArray(typeof(ITaskItem));
 
 			return true;
 		}
@@ -90,7 +90,7 @@ namespace DevExpress.Xpf.Projects.Design.XAMLValidation
             XmlDocument xDoc = new XmlDocument();
             xDoc.XmlResolver = null;
             xDoc.Load(configFilePath);
-            List<string> excludeXMLPathes = new List<string>();
+            List<string> excludePaths = new List<string>();
             foreach (XmlNode node in xDoc.ChildNodes)
             {
                 foreach (XmlNode childNode in node.ChildNodes)
@@ -98,23 +98,21 @@ namespace DevExpress.Xpf.Projects.Design.XAMLValidation
                     if (childNode.NodeType == XmlNodeType.Element)
                     {
                         if (childNode.Name == "Exclude")
-                            excludeXMLPathes.Add(childNode.InnerText);
+                            excludePaths.Add(childNode.InnerText);
                     }
                 }
             }
-            ArrayList removedList = new ArrayList(fileList);
-            foreach (string exPath in excludeXMLPathes)
+            ArrayList remainingFiles = new ArrayList(fileList);
+            foreach (string excludePath in excludePaths)
             {
-                foreach (object obj in fileList)
+                foreach (object file in fileList)
                 {
-                    if (exPath != string.Empty)
-                        if (obj.ToString().Contains(exPath))
-                            removedList.Remove(obj);
+                    if (excludePath != string.Empty)
+                        if (file.ToString().Contains(excludePath))
+                            remainingFiles.Remove(file);
                 }
             }
-            fileList = removedList;
-            bool validationResult = validator.Validate(fileList);
-            return validationResult;
+            return validator.Validate(remainingFiles);
         }
 
 		/// <summary>
@@ -275,7 +273,7 @@ namespace DevExpress.Xpf.Projects.Design.XAMLValidation
                 {
                     break;
                 }
-                string text = r.ReadLine();
+                r.ReadLine();
                 lineCount++;
             }
             return lineCount;
