@@ -44,7 +44,7 @@ namespace DevExpress.Build.XamlResourceProcessing {
         /// <summary>
         /// This pattern makes the opening bracket optional, while DefinitionPattern requires it.
         /// </summary>
-        const string PreffixPattern = @"(?m)^\s*\[?assembly\:\s*XmlnsPrefix\((.*),\s*(.*)\)";
+        const string PrefixPattern = @"(?m)^\s*\[?assembly\:\s*XmlnsPrefix\((.*),\s*(.*)\)";
         const string DefinitionPattern = @"(?m)^\s*\[assembly:\s*XmlnsDefinition\((.*),\s*(.*)\)";
         const string AssemblyVersionPattern = @"(?m)^\s*\[assembly:\s*AssemblyVersion\((. +)\)";
         /// <summary>
@@ -83,7 +83,7 @@ namespace DevExpress.Build.XamlResourceProcessing {
         }
         public static Dictionary<string, string> GetPrefixes(string text) {
             System.Text.RegularExpressions.MatchCollection prefixMatches =
-                System.Text.RegularExpressions.Regex.Matches(text, PreffixPattern);
+                System.Text.RegularExpressions.Regex.Matches(text, PrefixPattern);
             // Keyed by the prefix argument, so two XmlnsPrefix attributes with the same prefix
             // make ToDictionary throw.
             return prefixMatches.Cast<System.Text.RegularExpressions.Match>().ToDictionary(x => x.Groups[2].Value, x => x.Groups[1].Value);

@@ -84,14 +84,14 @@ namespace DevExpress.Build.XamlResourceProcessing {
         /// Naive substring search that backs up after a partial match. An empty pattern counts as
         /// found.
         /// </summary>
-        bool Contains(byte[] v1, byte[] v2) {
-            if(v2.Length == 0)
+        bool Contains(byte[] data, byte[] pattern) {
+            if(pattern.Length == 0)
                 return true;
             int i = 0;
-            for(int j = 0; j < v1.Length; j++) {
-                if(v1[j] == v2[i]) {
+            for(int j = 0; j < data.Length; j++) {
+                if(data[j] == pattern[i]) {
                     i++;
-                    if(i == v2.Length)
+                    if(i == pattern.Length)
                         return true;
                 } else {
                     j -= i;
@@ -108,19 +108,19 @@ namespace DevExpress.Build.XamlResourceProcessing {
         ITaskItem[] inputBamls;
         ITaskItem[] outputBamls;
         public ITaskItem[] InputBamls {
-            set { inputBamls = (ITaskItem[])value; }
+            set { inputBamls = value; }
             get { return inputBamls; }
         }
         [Output]
         public ITaskItem[] OutputBamls {
-            set { outputBamls = (ITaskItem[])value; }
+            set { outputBamls = value; }
             get { return outputBamls; }
         }
         public override bool Execute() {
             ArrayList outputItems = new ArrayList();
-            foreach(ITaskItem task in InputBamls) {
-                string internalPath = task.ItemSpec;
-                outputItems.Add(TasksHelper.InitTaskItem(task, FilesHelper.GetFilePathByInternalFilePath(internalPath)));
+            foreach(ITaskItem baml in InputBamls) {
+                string internalPath = baml.ItemSpec;
+                outputItems.Add(TasksHelper.InitTaskItem(baml, FilesHelper.GetFilePathByInternalFilePath(internalPath)));
                 FilesHelper.RenameFile(internalPath, FilesHelper.GetFilePathByInternalFilePath(internalPath));
             }
             OutputBamls = (ITaskItem[])outputItems.ToArray(typeof(ITaskItem));

@@ -63,10 +63,10 @@ namespace DevExpress.Build.XamlResourceProcessing {
             if (IsNetCore) {
                 Log.LogMessage(".NET Core: Skip Default Theme Patching");
 
-                var readerParameters_ = new ReaderParameters(ReadingMode.Deferred);
+                var readerParameters = new ReaderParameters(ReadingMode.Deferred);
 
-                using (var module_ = ModuleDefinition.ReadModule(corePath, readerParameters_)) {
-                    isUnsigned = (module_.Attributes & ModuleAttributes.StrongNameSigned) == 0;
+                using (var module = ModuleDefinition.ReadModule(corePath, readerParameters)) {
+                    isUnsigned = (module.Attributes & ModuleAttributes.StrongNameSigned) == 0;
                 }
             } else {
                 var readerParameters = new ReaderParameters() { ReadSymbols = pdbExists, ReadWrite = true };
@@ -78,7 +78,7 @@ namespace DevExpress.Build.XamlResourceProcessing {
                 // Both lookups assume the type and the method exist; if either is missing, a
                 // NullReferenceException is thrown and reported as a failed patch.
                 TypeDefinition initType = moduleDefinition.GetAllTypeDefinitions().FirstOrDefault(x => x.Name == "ModuleInitializer");
-                MethodDefinition resetMethodDefinition = initType.Methods.FirstOrDefault(x => x.Name == "Initialize");
+                MethodDefinition initializeMethod = initType.Methods.FirstOrDefault(x => x.Name == "Initialize");
                 TypeDefinition moduleClass = moduleDefinition.Types.FirstOrDefault(x => x.Name == "<Module>");
                 MethodDefinition cctor = FindOrCreateCctor(moduleClass, moduleDefinition);
 
@@ -91,7 +91,7 @@ namespace DevExpress.Build.XamlResourceProcessing {
                 // the module constructor.
                 foreach (var ret in rets) {
                     methodBody.Instructions.Replace(ret,
-                        Instruction.Create(OpCodes.Call, resetMethodDefinition),
+                        Instruction.Create(OpCodes.Call, initializeMethod),
                         Instruction.Create(OpCodes.Ret)
                     );
                 }
@@ -226,17 +226,17 @@ namespace DevExpress.Build.XamlResourceProcessing {
     /// lookups reuse it.
     /// </summary>
     public class MonoAssemblyResolver : DefaultAssemblyResolver {
-        readonly string BinPath;
+        readonly string binPath;
 
         public MonoAssemblyResolver(string binPath) {
-            BinPath = binPath;
+            this.binPath = binPath;
         }
 
         public override AssemblyDefinition Resolve(AssemblyNameReference name) {
             try {
                 return base.Resolve(name);
             } catch (Exception ex) {
-                var path = BinPath + name.Name + ".dll";
+                var path = binPath + name.Name + ".dll";
                 if (!File.Exists(path))
                     throw new FileNotFoundException(path, ex);
 

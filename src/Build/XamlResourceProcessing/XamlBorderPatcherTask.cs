@@ -101,7 +101,7 @@ namespace DevExpress.Build.XamlResourceProcessing
             // The internal copy may be read-only from an earlier build, and FileMode.Create needs
             // write access.
             FilesHelper.ResetReadOnly(tempFileName);
-            string BamlFilePath;
+            string bamlFilePath;
             try
             {
                 using (var source = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read, 0x14000))
@@ -123,8 +123,8 @@ namespace DevExpress.Build.XamlResourceProcessing
                 throw new Exception(String.Format("File: {0}{1}{2}", fileName, Environment.NewLine, ex.Message));
             }
             // The BAML path is derived from the transformed copy, not from the source file.
-            BamlFilePath = FilesHelper.GetCorrespondingBamlFilePath(tempFileName, OutputPath);
-            BamlsList.Add(TasksHelper.CreateTaskItem(BamlFilePath));
+            bamlFilePath = FilesHelper.GetCorrespondingBamlFilePath(tempFileName, OutputPath);
+            BamlsList.Add(TasksHelper.CreateTaskItem(bamlFilePath));
             return TasksHelper.InitTaskItem(pageMarkup, tempFileName);
         }
         private void Transform(Stream source, Stream output, String path)

@@ -58,8 +58,8 @@ namespace DevExpress.Build.XamlResourceProcessing {
                 System.IO.Directory.CreateDirectory(outputDir);
 
                 // Recalc new URLs
-                string Filename = tiFilename + ".zip";
-                string outputFilePath = outputDir + Filename;
+                string zipFileName = tiFilename + ".zip";
+                string outputFilePath = outputDir + zipFileName;
                 // Only .xaml sources are transformed into outputDir; other files are expected to
                 // exist there already.
                 if(tiSource.EndsWith("xaml"))

@@ -97,10 +97,10 @@ namespace DevExpress.Build.XamlResourceProcessing {
         void SaveTemplatesModelToFile() {
             if(this.xamlProcessor.ThemeInfo.XamlFilesInfo.Count == 0)
                 return;
-            var bamlPath = FilesHelper.GetFullFileName(BinarySerializationHelper.BinaryFileRelativePath);
-            FilesHelper.PrepareOutputDir(bamlPath, null);
-            FilesHelper.ResetReadOnly(bamlPath);
-            BinarySerializationHelper.SerializeToFile(this.xamlProcessor.ThemeInfo, bamlPath);
+            var modelPath = FilesHelper.GetFullFileName(BinarySerializationHelper.BinaryFileRelativePath);
+            FilesHelper.PrepareOutputDir(modelPath, null);
+            FilesHelper.ResetReadOnly(modelPath);
+            BinarySerializationHelper.SerializeToFile(this.xamlProcessor.ThemeInfo, modelPath);
         }
     }
 }

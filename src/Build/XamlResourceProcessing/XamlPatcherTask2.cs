@@ -13,7 +13,7 @@ using System.Security.Cryptography;
 namespace DevExpress.Build.XamlResourceProcessing {
     public class AmbiguousMatchFoundException : Exception
     {
-        private readonly string[] arrayStrings;
+        private readonly string[] matches;
 
         public override IDictionary Data
         {
@@ -21,13 +21,13 @@ namespace DevExpress.Build.XamlResourceProcessing {
             {
                 // Each message becomes both key and value; duplicate entries make ToDictionary
                 // throw.
-                return arrayStrings.ToDictionary(x => x);
+                return matches.ToDictionary(x => x);
             }
         }
 
         public AmbiguousMatchFoundException(string message, IEnumerable<String> match) : base(message)
         {
-            arrayStrings = match.ToArray();
+            matches = match.ToArray();
         }
     }
 
@@ -140,7 +140,7 @@ namespace DevExpress.Build.XamlResourceProcessing {
             return true;
         }
 
-        private ITaskItem ProcessPage(ITaskItem pageMarkup, string[] colorHashed) {
+        private ITaskItem ProcessPage(ITaskItem pageMarkup, string[] colorHashes) {
             var shouldProcess = pageMarkup.GetMetadata(CreateInMemoryThemeCloneTask.MetadataShouldProcess) == "true";
             if(shouldProcess) {
                 string xaml = pageMarkup.GetMetadata(CreateInMemoryThemeCloneTask.MetadataContentName);
@@ -148,7 +148,7 @@ namespace DevExpress.Build.XamlResourceProcessing {
                 try {
                     // A failed page is logged and keeps its original content, so Execute still
                     // succeeds.
-                    this.xamlProcessor.Process(new StringReader(xaml), new StringWriter(xamlBuilder), pageMarkup.ItemSpec, colorHashed);
+                    this.xamlProcessor.Process(new StringReader(xaml), new StringWriter(xamlBuilder), pageMarkup.ItemSpec, colorHashes);
                     pageMarkup.SetMetadata(CreateInMemoryThemeCloneTask.MetadataContentName, xamlBuilder.ToString());
                 } catch(Exception ex) {
                     Log.LogErrorFromException(ex.InnerException != null ? ex.InnerException : ex, false, false, pageMarkup.ItemSpec);
@@ -162,11 +162,11 @@ namespace DevExpress.Build.XamlResourceProcessing {
             // untouched.
             if(this.xamlProcessor.ThemeInfo.XamlFilesInfo.Count == 0)
                 return;
-            var bamlPath = FilesHelper.GetFullFileName(BinarySerializationHelper.BinaryFileRelativePath);
-            FilesHelper.PrepareOutputDir(bamlPath, null);
+            var modelPath = FilesHelper.GetFullFileName(BinarySerializationHelper.BinaryFileRelativePath);
+            FilesHelper.PrepareOutputDir(modelPath, null);
             // Clears read-only so that FileMode.Create can overwrite the file.
-            FilesHelper.ResetReadOnly(bamlPath);
-            BinarySerializationHelper.SerializeToFile(this.xamlProcessor.ThemeInfo, bamlPath);
+            FilesHelper.ResetReadOnly(modelPath);
+            BinarySerializationHelper.SerializeToFile(this.xamlProcessor.ThemeInfo, modelPath);
         }
     }
 }

@@ -32,24 +32,24 @@ namespace DevExpress.Build.XamlResourceProcessing.DesignTime
         public override bool Execute()
         {
             var devexpressReferences = from reference in References
-                                       let Filename = reference.GetMetadata("Filename")
-                                       where Filename.StartsWith("DevExpress.Data.v")
-                                       select Filename;
+                                       let fileName = reference.GetMetadata("Filename")
+                                       where fileName.StartsWith("DevExpress.Data.v")
+                                       select fileName;
             // Single throws unless exactly one reference's file name starts with
             // "DevExpress.Data.v".
-            string currentVsIdeVersion = devexpressReferences.Single();
-            string version = Regex.Match(currentVsIdeVersion, versionRegExp).Value;
+            string dataAssemblyFileName = devexpressReferences.Single();
+            string version = Regex.Match(dataAssemblyFileName, versionRegExp).Value;
             // The version string has its leading "v" removed before it replaces "2008" in the
             // namespace, for example "v21.2" gives ".../xaml/21.2".
             string patchedXmlNamespace = XmlnsCoreValue.Replace("2008", version.Remove(0, 1));
-            string asmName = AssemblyName.GetMetadata("Identity");
+            string assemblyName = AssemblyName.GetMetadata("Identity");
             this.OutputPages =
-                (from page in PageMarkup select ProcessPage(page, version, patchedXmlNamespace, asmName))
+                (from page in PageMarkup select ProcessPage(page, version, patchedXmlNamespace, assemblyName))
                 .ToArray();
             return true;
         }
 
-        ITaskItem ProcessPage(ITaskItem page, string version, string patchedXmlNamespace, string currAsmName)
+        ITaskItem ProcessPage(ITaskItem page, string version, string patchedXmlNamespace, string assemblyName)
         {
             string fullPath = page.GetMetadata("FullPath");
             string linkItem = page.GetMetadata("Link");
@@ -59,10 +59,10 @@ namespace DevExpress.Build.XamlResourceProcessing.DesignTime
             if(Path.IsPathRooted(linkItem))
                 linkItem = Path.GetFileName(linkItem);
             string outputPath = Path.Combine(this.OutputPath, linkItem);
-            DirectoryInfo di = Directory.GetParent(outputPath);
-            if (!di.Exists) di.Create();
+            DirectoryInfo directory = Directory.GetParent(outputPath);
+            if (!directory.Exists) directory.Create();
             StringBuilder fileMarkupContent = new StringBuilder(File.ReadAllText(fullPath));
-            var prefix = string.Format("{0};", currAsmName);
+            var prefix = string.Format("{0};", assemblyName);
             // References that use the Design assembly name followed by ';' are rewritten to the
             // current assembly name.
             fileMarkupContent.Replace(prefix.Replace("DesignTools", "Design"), prefix);
