@@ -105,15 +105,15 @@ namespace DevExpress.Xpf.ThemeDesigner
                 Colors = colorScheme.Colors == null ? null : colorScheme.Colors.ToArray(),
                 Palette = colorScheme.Palette == null ? null : colorScheme.Palette.ToArray()
             };
-            XmlDsigC14NTransform t = new XmlDsigC14NTransform();
+            XmlDsigC14NTransform transform = new XmlDsigC14NTransform();
             var serializer = new DataContractSerializer(typeof(ColorsContainer));
-            using(var reader = new MemoryStream()) {
-                serializer.WriteObject(reader, newScheme);
-                reader.Seek(0, SeekOrigin.Begin);
+            using(var stream = new MemoryStream()) {
+                serializer.WriteObject(stream, newScheme);
+                stream.Seek(0, SeekOrigin.Begin);
                 var xmlDocument = new XmlDocument();
-                xmlDocument.Load(reader);
-                t.LoadInput(xmlDocument);
-                var output = (Stream)t.GetOutput();
+                xmlDocument.Load(stream);
+                transform.LoadInput(xmlDocument);
+                var output = (Stream)transform.GetOutput();
                 // A 20-byte SHA-1 becomes 40 hex characters.
                 byte[] hash = SHA1.Create().ComputeHash(output);
                 var result = string.Join("", hash.Select(x => string.Format("{0:x2}", x)));
@@ -123,8 +123,8 @@ namespace DevExpress.Xpf.ThemeDesigner
         public static ColorScheme CreateColorScheme(string csproj, string colorSchemeName, string templatesFolder = null) {
             if(string.IsNullOrEmpty(colorSchemeName)) throw new ArgumentNullException("colorSchemeName should be specified.");
             var root = Path.GetDirectoryName(csproj);
-            var superColorSchemeFolderpath = GetTemplatesFolder(colorSchemeName, templatesFolder);
-            var paths = GetXamlFiles(csproj, superColorSchemeFolderpath);
+            var templatesFolderName = GetTemplatesFolder(colorSchemeName, templatesFolder);
+            var paths = GetXamlFiles(csproj, templatesFolderName);
             var colors = CreateColors(root, paths);
             var result = new ColorScheme() {
                 Colors = colors,
@@ -235,7 +235,7 @@ namespace DevExpress.Xpf.ThemeDesigner
             return new ColorLine() {
                 File = colorLine.File,
                 Path = colorLine.Path,
-                Color = СalcIndexedColor(index)
+                Color = CalcIndexedColor(index)
             };
         }
 
@@ -246,14 +246,14 @@ namespace DevExpress.Xpf.ThemeDesigner
         /// and the result is "#1D" + crc + "012C". Only the low 16 bits of the index survive, so
         /// indices 65536 apart yield the same color. A negative index gives an empty string.
         /// </summary>
-        static string СalcIndexedColor(int index) {
+        static string CalcIndexedColor(int index) {
             if(index < 0) return String.Empty;
             // The second byte must stay 0x00 while the CRC is computed; it is replaced by the CRC
             // only in the formatted string, not in the array.
-            byte[] deviceIndex = {ColorIndexId, 0x00, (byte)((index >> 8) & 0xff), (byte)(index & 0xff) };
-            byte crc8 = DevExpress.Build.XamlResourceProcessing.XamlProcessors.Crc8.Calc(deviceIndex);
+            byte[] indexBytes = {ColorIndexId, 0x00, (byte)((index >> 8) & 0xff), (byte)(index & 0xff) };
+            byte crc8 = DevExpress.Build.XamlResourceProcessing.XamlProcessors.Crc8.Calc(indexBytes);
             string result = String.Format("#{0:X2}{1:X2}{2:X2}{3:X2}",
-                deviceIndex[0], crc8, deviceIndex[2], deviceIndex[3]);
+                indexBytes[0], crc8, indexBytes[2], indexBytes[3]);
             return result;
         }
 
@@ -365,8 +365,8 @@ namespace DevExpress.Xpf.ThemeDesigner
                 return;
             var nameType = processor.GetNameType(element.Name.LocalName);
             if(nameType == MarkupNameType.Dependency) {
-                IXmlLineInfo li = element;
-                XamlPositionInfo positionInfo = new XamlPositionInfo(path, li.LineNumber, li.LinePosition);
+                IXmlLineInfo lineInfo = element;
+                XamlPositionInfo positionInfo = new XamlPositionInfo(path, lineInfo.LineNumber, lineInfo.LinePosition);
                 XNamespace xmlnsCore = xmlnsCoreValue;
                 element.SetAttributeValue(xmlnsCore + XamlPositionPropertyName, positionInfo.ToString());
             }
@@ -444,10 +444,9 @@ namespace DevExpress.Xpf.ThemeDesigner
                     ToList();
                 var name = e.Name.LocalName;
                 for(int i = 0; i < ids.Count + 1; i++) {
-                    var num = "";
                     var id = string.Format("{0}_{1:D4}", name, i);
                     if(!ids.Contains(id)) {
-                        e.SetAttributeValue(csName, id + num);
+                        e.SetAttributeValue(csName, id);
                         break;
                     }
                 }
@@ -737,7 +736,7 @@ namespace DevExpress.Xpf.ThemeDesigner
             if(attr.Name.NamespaceName == xNamespace && attr.Name.LocalName == "Key") return false;
             if(attr.Name.NamespaceName == xNamespace && attr.Name.LocalName == "Name") return false;
             bool isKnownColor, isNumericColor, isContextColor, isScRgbColor;
-            string colorString = MatchColor(attr.Value, out isKnownColor, out isNumericColor, out isScRgbColor, out isContextColor);
+            string colorString = MatchColor(attr.Value, out isKnownColor, out isNumericColor, out isContextColor, out isScRgbColor);
             if(isNumericColor) return true;
             if(isKnownColor) {
                 object known = GetKnownColorHandler(colorString);
@@ -748,9 +747,7 @@ namespace DevExpress.Xpf.ThemeDesigner
         private static string s_ContextColor = "ContextColor ";
         private static string s_ContextColorNoSpace = "ContextColor";
         /// <summary>
-        /// The out parameters are declared as (known, numeric, context, scRgb), but IsValidColor
-        /// passes them positionally as (known, numeric, scRgb, context), so the last two are
-        /// swapped at the call site. A "#" string of length 4, 5, 7 or 9 counts as numeric.
+        /// A "#" string of length 4, 5, 7 or 9 counts as numeric.
         /// Anything that is not a context color falls back to being a candidate known color name.
         /// </summary>
         private static string MatchColor(string colorString, out bool isKnownColor, out bool isNumericColor, out bool isContextColor, out bool isScRgbColor) {
@@ -859,8 +856,8 @@ namespace DevExpress.Xpf.ThemeDesigner
                 source.Value = ReplaceThemeName(source.Value, theme, colorScheme, sourceThemeNameRegex);
         }
         static string RemoveThemeName(string input, string theme) {
-            var removeDictionaryFilesRegEx = CreateRemoveThemeNameRegex(theme);
-            return removeDictionaryFilesRegEx.Replace(input, "");
+            var removeThemeNameRegex = CreateRemoveThemeNameRegex(theme);
+            return removeThemeNameRegex.Replace(input, "");
         }
         static string ReplaceThemeName(string input, string theme, string colorScheme, Regex sourceThemeNameRegex) {
             return sourceThemeNameRegex.Replace(input, colorScheme);

@@ -239,9 +239,9 @@ namespace DevExpress.Xpf.ThemeDesigner {
          SourceCsProj.RemoveElement(SourceCsProj.SccProvider);
       }
 
-      protected void ProcessProjectFiles(string theme, string newTheme, string templatesFolder, bool removeAssemblyThemeKey, ColorScheme colorScheme = null, bool removeCsIdGuid = false) {
+      protected void ProcessProjectFiles(string theme, string newTheme, string templatesFolder, bool removeAssemblyKeyFile, ColorScheme colorScheme = null, bool removeCsIdGuid = false) {
          ProcessXamlFiles(theme, newTheme, templatesFolder, colorScheme, removeCsIdGuid);
-         ProcessTextFiles(theme, newTheme, removeAssemblyThemeKey);
+         ProcessTextFiles(theme, newTheme, removeAssemblyKeyFile);
          ProcessContentFiles(theme, newTheme);
          ProcessResourceFiles(theme, newTheme);
       }
@@ -258,9 +258,9 @@ namespace DevExpress.Xpf.ThemeDesigner {
          });
       }
 
-      private void ProcessTextFiles(string theme, string colorScheme, bool removeAssemblyThemeKey) {
+      private void ProcessTextFiles(string theme, string colorScheme, bool removeAssemblyKeyFile) {
          SourceCsProj.SourceFiles.Where(x => !FilePathHelper.IsXaml(x.Value)).ForEach(x => {
-            x.Value = ProcessFile(x.Value, theme, colorScheme, (source, target) => ProcessTextFile(source, target, removeAssemblyThemeKey));
+            x.Value = ProcessFile(x.Value, theme, colorScheme, (source, target) => ProcessTextFile(source, target, removeAssemblyKeyFile));
          });
       }
 
@@ -311,8 +311,8 @@ namespace DevExpress.Xpf.ThemeDesigner {
          string input = File.ReadAllText(Path.Combine(TargetThemeDir, source));
          // Keeps the id up to and including the first "_digits" group and drops whatever follows,
          // e.g. cs:id="Brush_12_ab" becomes cs:id="Brush_12".
-         Regex UpdateId = new Regex("cs:id=\"(.*?_[0-9]+)(_.*?)?\"");
-         input = UpdateId.Replace(input,
+         Regex updateIdRegex = new Regex("cs:id=\"(.*?_[0-9]+)(_.*?)?\"");
+         input = updateIdRegex.Replace(input,
             (m) => {
                return string.Format("cs:id=\"{0}\"", m.Groups[1].Value);
             });
@@ -339,16 +339,16 @@ namespace DevExpress.Xpf.ThemeDesigner {
          var renameThemeFolderRegex = ThemeProcessor.CreateRenameThemeFolderRegex(theme, null);
          // Folder renaming runs before file renaming so the file regex sees the already renamed
          // folder part.
-         var sourceFile1 = renameThemeFolderRegex.Replace(file, colorScheme);
-         var sourceFile2 = renameThemeFileRegex.Replace(sourceFile1, string.Format("{0}.xaml", colorScheme));
+         var fileInRenamedFolder = renameThemeFolderRegex.Replace(file, colorScheme);
+         var renamedFile = renameThemeFileRegex.Replace(fileInRenamedFolder, string.Format("{0}.xaml", colorScheme));
 
-         string fileName = Path.GetFileNameWithoutExtension(sourceFile2);
-         string extension = Path.GetExtension(sourceFile2);
+         string fileName = Path.GetFileNameWithoutExtension(renamedFile);
+         string extension = Path.GetExtension(renamedFile);
          // A null converter leaves the file name unchanged; the extension is reattached after
          // conversion.
          fileName = string.Format("{0}{1}", (convertFileName ?? (x => x)).Invoke(fileName), extension);
 
-         string targetFolder = (convertFolder ?? (x => x)).Invoke(Path.GetDirectoryName(sourceFile2));
+         string targetFolder = (convertFolder ?? (x => x)).Invoke(Path.GetDirectoryName(renamedFile));
 
          var targetFile = Path.Combine(targetFolder, fileName);
          action(file, targetFile);
@@ -434,24 +434,22 @@ namespace DevExpress.Xpf.ThemeDesigner {
       }
 
       bool ThemeEditorTargetsTagExists() {
-         string themeEditorTarget = ThemeEditorTargetsFile;
-
          XName importName = SourceCsProj.Project.Name.Namespace + "Import";
 
          // Only direct Import children of the project are checked, and the path is compared
          // exactly but without case, so a differently written equivalent path is not detected.
          return SourceCsProj.Project.Elements(importName).SelectMany(e => e.Attributes("Project"))
              .Select(e => e.Value)
-             .Any(e => string.Compare(e, themeEditorTarget, StringComparison.OrdinalIgnoreCase) == 0);
+             .Any(e => string.Compare(e, ThemeEditorTargetsFile, StringComparison.OrdinalIgnoreCase) == 0);
 
       }
 
       void SaveTargetCsProj(bool removeAssemblyKeyFile) {
          // Only an existing key setting is blanked; no element is created when absent.
          if(removeAssemblyKeyFile) {
-            var AssemblyKey = SourceCsProj.AssemblyKey;
-            if(AssemblyKey != null)
-               AssemblyKey.Value = "";
+            var assemblyKey = SourceCsProj.AssemblyKey;
+            if(assemblyKey != null)
+               assemblyKey.Value = "";
          }
          SourceCsProj.Save(TargetCsProjPath);
       }
