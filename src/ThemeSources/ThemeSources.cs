@@ -16,16 +16,16 @@ namespace ThemeSources {
     /// </summary>
     class ThemeSourcesConfiguration : IThemeSourcesConfiguration {
         const string ConfigFile = "ThemeSources.config";
-        string RawXML;
+        string rawXml;
         public ThemeSourcesConfiguration(string path) {
             var configuration = GetConfiguration(path);
             if(configuration != null) {
                 var section = configuration.GetSection("ThemeSources");
                 if(section != null) {
-                    RawXML = section.SectionInformation.GetRawXml();
-                    ExcludeReferences = ReadMasks(RawXML, "ExcludeReference");
-                    ExcludeCodeFiles = ReadMasks(RawXML, "ExcludeCode");
-                    ExcludeMarkupFiles = ReadMasks(RawXML, "ExcludeMarkup");
+                    rawXml = section.SectionInformation.GetRawXml();
+                    ExcludeReferences = ReadMasks(rawXml, "ExcludeReference");
+                    ExcludeCodeFiles = ReadMasks(rawXml, "ExcludeCode");
+                    ExcludeMarkupFiles = ReadMasks(rawXml, "ExcludeMarkup");
                     IsValid = true;
                 }
             }

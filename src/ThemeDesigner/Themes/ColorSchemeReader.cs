@@ -10,9 +10,9 @@ namespace DevExpress.ThemeDesigner.Themes {
     /// </summary>
     public static class ColorSchemeReader {
         public static ColorScheme Deserialize(string json) {
-            JavaScriptSerializer s = new JavaScriptSerializer();
-            s.MaxJsonLength = Int32.MaxValue;
-            return s.Deserialize<ColorScheme>(json);
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
+            serializer.MaxJsonLength = Int32.MaxValue;
+            return serializer.Deserialize<ColorScheme>(json);
         }
     }
 
@@ -57,8 +57,8 @@ namespace DevExpress.ThemeDesigner.Themes {
                 return false;
             if (obj == null)
                 return false;            
-            ColorLine cs = (ColorLine)obj;
-            return string.Equals(File, cs.File, StringComparison.OrdinalIgnoreCase) && string.Equals(Path, cs.Path);
+            ColorLine colorLine = (ColorLine)obj;
+            return string.Equals(File, colorLine.File, StringComparison.OrdinalIgnoreCase) && string.Equals(Path, colorLine.Path);
         }
         /// <summary>
         /// Uses a case-insensitive hash for File to stay consistent with Equals. Multiplying by 397

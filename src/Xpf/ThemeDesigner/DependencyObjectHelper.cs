@@ -12,19 +12,19 @@ namespace DevExpress.Xpf.ThemeDesigner {
         /// types. GetTypes can throw for assemblies that fail to load.
         /// </summary>
         public static void SaveAllVisualTypesNamesToFile(string filePath) {
-            List<Type> lstVType = new List<Type>();
+            List<Type> visualTypes = new List<Type>();
             var assemblies = AppDomain.CurrentDomain.GetAssemblies();
             foreach (var assembly in assemblies) {
-                lstVType.AddRange(assembly.GetTypes().Where(t => typeof(UIElement).IsAssignableFrom(t) && t.IsPublic));
+                visualTypes.AddRange(assembly.GetTypes().Where(t => typeof(UIElement).IsAssignableFrom(t) && t.IsPublic));
             }
-            using (FileStream fl = new FileStream(filePath, FileMode.Create))
-            using (StreamWriter sw = new StreamWriter(fl)) {
+            using (FileStream stream = new FileStream(filePath, FileMode.Create))
+            using (StreamWriter writer = new StreamWriter(stream)) {
                 foreach (var assembly in assemblies) {
-                    sw.WriteLine(assembly.GetName());
+                    writer.WriteLine(assembly.GetName());
                 }
-                sw.WriteLine();
-                foreach (Type t in lstVType) {
-                    sw.WriteLine(t.Name);
+                writer.WriteLine();
+                foreach (Type t in visualTypes) {
+                    writer.WriteLine(t.Name);
                 }
             }
         }

@@ -162,8 +162,8 @@ namespace DevExpress.Xpf.ThemeDesigner {
                     doc.WriteTo(xmlWriter);
                 }
                 stream.Position = 0;
-                using(StreamReader doceader = new StreamReader(stream)) {
-                    return doceader.ReadToEnd();
+                using(StreamReader docReader = new StreamReader(stream)) {
+                    return docReader.ReadToEnd();
                 }
             }
         }
@@ -188,8 +188,8 @@ namespace DevExpress.Xpf.ThemeDesigner {
         /// directories are left in place.
         /// </summary>
         public static void RemoveFilesFromDirectoryRecursive(string directory) {
-            var lst = Directory.GetFiles(directory, "*", SearchOption.AllDirectories);
-            foreach (var file in lst)
+            var files = Directory.GetFiles(directory, "*", SearchOption.AllDirectories);
+            foreach (var file in files)
                 try {
                     File.SetAttributes(file, System.IO.FileAttributes.Normal);
                     File.Delete(file);

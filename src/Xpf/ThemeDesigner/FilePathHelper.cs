@@ -27,9 +27,9 @@ namespace DevExpress.Xpf.ThemeDesigner {
 
             // Takes the quoted .csproj path that follows a comma in each Project line of the .sln.
             Regex regex = new Regex(@",\s*""(?<name>.+\.csproj)""", RegexOptions.IgnoreCase);
-            var matchs = regex.Matches(slnContent);
+            var matches = regex.Matches(slnContent);
             var csProjs = new List<string>();
-            foreach (Match match in matchs) {
+            foreach (Match match in matches) {
                 if (match.Success) {
                     csProjs.Add(match.Groups["name"].Value);
                 }

@@ -12,9 +12,9 @@ namespace DevExpress.Xpf.ThemeDesigner {
         /// event list. It throws if those members are absent.
         /// </summary>
         public static void RemoveAutomationClients(Dispatcher dispatcher) {
-            Assembly pA = Assembly.GetAssembly(typeof(ContentElement));
-            Type cISorterType = pA.GetType("System.Windows.ContextLayoutManager");
-            MethodInfo fromMethodInfo = cISorterType.GetMethod("From", BindingFlags.NonPublic | BindingFlags.Static);
+            Assembly presentationCore = Assembly.GetAssembly(typeof(ContentElement));
+            Type contextLayoutManagerType = presentationCore.GetType("System.Windows.ContextLayoutManager");
+            MethodInfo fromMethodInfo = contextLayoutManagerType.GetMethod("From", BindingFlags.NonPublic | BindingFlags.Static);
             object instance = fromMethodInfo.Invoke(null, new object[] { dispatcher });
             PropertyInfo automationEventsPropInfo = instance.GetType().GetProperty("AutomationEvents", BindingFlags.Instance | BindingFlags.NonPublic);
             object automationEvents = automationEventsPropInfo.GetValue(instance, null);

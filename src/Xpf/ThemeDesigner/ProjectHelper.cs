@@ -48,8 +48,8 @@ namespace DevExpress.Xpf.ThemeDesigner
         static string GetOriginalXaml(string path) {
             var dirName = Path.GetDirectoryName(path);
             // Removes every occurrence of .SL, not only the suffix.
-            var woSL = Path.GetFileName(path).Replace(".SL", string.Empty);
-            return Path.Combine(dirName, woSL);
+            var fileName = Path.GetFileName(path).Replace(".SL", string.Empty);
+            return Path.Combine(dirName, fileName);
         }
 
         static bool ValidateXamlFile(string path) {

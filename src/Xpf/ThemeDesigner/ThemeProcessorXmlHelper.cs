@@ -73,9 +73,9 @@ namespace DevExpress.Xpf.ThemeDesigner {
             if (!string.IsNullOrEmpty(value))
                 return string.Format("//*[@{0}='{1}']", xKeyString, value);
 
-            string cs_name = GetCsNameValue(element);
+            string csNameValue = GetCsNameValue(element);
             // No x:Key & cs:id - full path to root.
-            if (string.IsNullOrEmpty(cs_name)) return GetXPathFromRoot(element);
+            if (string.IsNullOrEmpty(csNameValue)) return GetXPathFromRoot(element);
 
             // The first non-null result wins: x:Key ancestors, then cs:Key ancestors, then the
             // root path.
@@ -89,16 +89,16 @@ namespace DevExpress.Xpf.ThemeDesigner {
         }
 
         static string GetXPathConditional(XElement element, string conditionString, Func<XElement,string> condition) {
-            string cs_name = GetCsNameValue(element);
-            var lst = FindParentElement(element, x => !string.IsNullOrEmpty(condition(x))).Reverse().ToList();
-            if (lst.Any()) {
+            string csNameValue = GetCsNameValue(element);
+            var keyedAncestors = FindParentElement(element, x => !string.IsNullOrEmpty(condition(x))).Reverse().ToList();
+            if (keyedAncestors.Any()) {
                 var sb = new StringBuilder();
-                lst.Aggregate(sb, (builder, x) => {
+                keyedAncestors.Aggregate(sb, (builder, x) => {
                     string v = condition(x);
                     sb.AppendFormat("//*[@{0}='{1}']", conditionString, v);
                     return sb;
                 });
-                sb.AppendFormat("//*[@{0}='{1}']", csNameString, cs_name);
+                sb.AppendFormat("//*[@{0}='{1}']", csNameString, csNameValue);
                 return sb.ToString();
             }
             return null;
@@ -159,9 +159,9 @@ namespace DevExpress.Xpf.ThemeDesigner {
         /// empty value is treated the same as a missing one.
         /// </summary>
         static string GetAttributeValue(XElement element, XNamespace ns, string name) {
-            var xAttr = ns != null ? element.Attribute(ns + name) : element.Attribute(name);
-            if (string.IsNullOrEmpty(xAttr == null ? string.Empty : xAttr.Value)) return null;
-            return xAttr.Value;
+            var attribute = ns != null ? element.Attribute(ns + name) : element.Attribute(name);
+            if (string.IsNullOrEmpty(attribute == null ? string.Empty : attribute.Value)) return null;
+            return attribute.Value;
         }
 
         /// <summary>
@@ -181,9 +181,9 @@ namespace DevExpress.Xpf.ThemeDesigner {
         }
 
         static string GetCsNameValue(XElement element) {
-            var csAttr = element.Attribute(csName);
-            if (string.IsNullOrEmpty(csAttr == null ? "" : csAttr.Value)) return null;
-            return csAttr.Value;
+            var attribute = element.Attribute(csName);
+            if (string.IsNullOrEmpty(attribute == null ? "" : attribute.Value)) return null;
+            return attribute.Value;
         }
     }
 }

@@ -20,12 +20,12 @@ namespace DevExpress.Xpf.ThemeDesigner.FastThemeProcessor {
         /// cleared before and after so repeated runs can overwrite it.
         /// </summary>
         protected override void AddTargetsFile() {
-            var resourceProcessingTargetsFile1 = Path.Combine(SourceThemeDir, XamlResourceProcessingTargetsFile);
-            var resourceProcessingTargetsFile2 = Path.Combine(TargetThemeDir, XamlResourceProcessingTargetsFile);
-            FileHelper.ResetReadOnly(resourceProcessingTargetsFile2);
-            if(File.Exists(resourceProcessingTargetsFile1)) {
-                File.Copy(resourceProcessingTargetsFile1, resourceProcessingTargetsFile2, true);
-                FileHelper.ResetReadOnly(resourceProcessingTargetsFile2);
+            var sourceTargetsFile = Path.Combine(SourceThemeDir, XamlResourceProcessingTargetsFile);
+            var targetTargetsFile = Path.Combine(TargetThemeDir, XamlResourceProcessingTargetsFile);
+            FileHelper.ResetReadOnly(targetTargetsFile);
+            if(File.Exists(sourceTargetsFile)) {
+                File.Copy(sourceTargetsFile, targetTargetsFile, true);
+                FileHelper.ResetReadOnly(targetTargetsFile);
             }
         }
         protected override void UpdatePreBuildEvent() {
