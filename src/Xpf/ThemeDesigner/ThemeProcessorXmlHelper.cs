@@ -11,8 +11,8 @@ namespace DevExpress.Xpf.ThemeDesigner {
     public static class ThemeProcessorXmlHelper {
         #region Constant
 
-        static readonly XNamespace cs = "colorscheme_ignorable_uri";
-        static readonly XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
+        static readonly XNamespace cs = csNamespace;
+        static readonly XNamespace x = xNamespace;
         static readonly XName csName = cs + "id";
         static readonly string csNameString = "cs:id";
         static readonly string xKeyString = "x:Key";
@@ -20,7 +20,7 @@ namespace DevExpress.Xpf.ThemeDesigner {
         public const string csPrefix = "cs";
         public const string csNamespace = "colorscheme_ignorable_uri";
         public const string McPrefix = "mc";
-        static readonly XNamespace mc = "http://schemas.openxmlformats.org/markup-compatibility/2006";
+        static readonly XNamespace mc = mcValue;
         static readonly XName McIgnorable = mc + "Ignorable";
         public const string xPrefix = "x";
         public const string mcValue = "http://schemas.openxmlformats.org/markup-compatibility/2006";

@@ -264,7 +264,7 @@ namespace DevExpress.Xpf.ThemeDesigner.FastThemeProcessor {
             return !string.IsNullOrEmpty(attribute.Value) && (attribute.Value.Contains("ThemeName=") || attribute.Name.LocalName == "BasedOn" || attribute.Name.LocalName == "Key" || attribute.Name.LocalName.Contains("ThemeName"));
         }
         private void UpdateThemeNameStrings(Xaml xaml) {
-            XNamespace xamlNamespace = "http://schemas.microsoft.com/winfx/2006/xaml";
+            XNamespace xamlNamespace = ThemeProcessor.xNamespace;
             XName xKey = xamlNamespace + "Key";
             // Elements keyed with a "ThemeName=" x:Key get the name stripped from their text, not
             // replaced.
